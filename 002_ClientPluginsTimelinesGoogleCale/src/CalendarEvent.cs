@@ -1,0 +1,31 @@
+using Google.Apis.Calendar.v3.Data;
+using System;
+using System.Globalization;
+
+namespace ClientPlugins.Timelines.GoogleCalendar
+{
+    public class CalendarEvent
+    {
+        public string Id { get; set; }
+        public DateTime StartTime { get; set; }
+        public DateTime EndTime { get; set; }
+        public string Summary { get; set; }
+        public string Description { get; set; }
+        public string Location { get; set; }
+        public bool IsAllDay { get; set; }
+
+        public static CalendarEvent FromGoogleEvent(Event googleEvent)
+        {
+            return new CalendarEvent
+            {
+                Id = googleEvent.Id,
+                IsAllDay = googleEvent.Start.DateTime == null,
+                StartTime = googleEvent.Start.DateTime == null ? DateTime.ParseExact(googleEvent.Start.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture) : googleEvent.Start.DateTime.Value,
+                EndTime = googleEvent.End.DateTime == null ? DateTime.ParseExact(googleEvent.End.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture) : googleEvent.End.DateTime.Value,
+                Summary = googleEvent.Summary,
+                Description = googleEvent.Description,
+                Location = googleEvent.Location
+            };
+        }
+    }
+}

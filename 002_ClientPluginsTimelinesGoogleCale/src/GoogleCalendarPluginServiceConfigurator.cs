@@ -1,0 +1,24 @@
+using Microsoft.Extensions.DependencyInjection;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ManicTime;
+
+namespace ClientPlugins.Timelines.GoogleCalendar
+{
+    public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
+    {
+        private readonly PluginContext pluginContext;
+
+        public GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext)
+        {
+            this.pluginContext = pluginContext;
+        }
+
+        public void ConfigureServices(IServiceCollection services)
+        {
+            services.AddSingleton(new GoogleCalendarService(pluginContext.ContentDir));
+            services.AddSingleton<GoogleCalendarDayViewLoader>();
+            services.AddSingleton<GoogleCalendarActivityFetcher>();
+            services.AddSingleton<GoogleCalendarImporter>();
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using Finkit.ManicTime.Client.Main.Views;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
+{
+    /// <summary>
+    /// Interaction logic for AddGoogleCalendarTimelineView.xaml
+    /// </summary>
+    public partial class AddGoogleCalendarTimelineView : ViewControl
+    {
+        public AddGoogleCalendarTimelineView()
+        {
+            this.InitializeComponent();
+        }
+    }
+}
