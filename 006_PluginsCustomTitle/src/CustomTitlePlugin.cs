@@ -39,7 +39,7 @@ public class CustomTitlePlugin : IDisposable {
 
             // Move rules file from the data directory.
 
-            Reconfigure(Path.Combine(ss.DataDir(), StringPool.LookupString(35034)), titleRetriever.GetLocalRulesFilePath());
+            Reconfigure(Path.Combine(ss.DataDir(), ResourceText.LookupString(35034)), titleRetriever.GetLocalRulesFilePath());
         }
 
     }
@@ -47,7 +47,7 @@ public class CustomTitlePlugin : IDisposable {
 
 
     private void Reconfigure(IGlobalAppSettingsSnapshot appSettings) {
-        bool now = appSettings.Get<bool?>(StringPool.LookupString(35108)) ?? false;
+        bool now = appSettings.Get<bool?>(ResourceText.LookupString(35108)) ?? false;
 
         {
 
@@ -95,7 +95,7 @@ public class CustomTitlePlugin : IDisposable {
                 File.WriteAllText(sourceFilePath, Resource.Title);
 
 
-                ApplicationLog.WriteInfo(StringPool.LookupString(35294), sourceFilePath);
+                ApplicationLog.WriteInfo(ResourceText.LookupString(35294), sourceFilePath);
             }
 
 

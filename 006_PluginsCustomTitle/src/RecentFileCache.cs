@@ -43,7 +43,7 @@ namespace Plugins.CustomTitle
                 _cachedDocumentInfo = null;
                 _retryCount++;
             }
-            return _retryCount > DataReader.GetInt32(7);
+            return _retryCount > DataTables.GetInt32(7);
         }
 
         internal class ActiveDocumentCache : DocumentCache

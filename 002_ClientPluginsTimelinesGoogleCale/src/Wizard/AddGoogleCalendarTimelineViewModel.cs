@@ -128,8 +128,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			{
 				if (this.credentials == null)
 					return false;
-				timeline = (GoogleCalendarTimeline)this.timelineFactory.Create(typeName: GoogleCalendarImporter.TimelineTypeName);
-				timeline.SourceTypeName = GoogleCalendarImporter.TimelineTypeName;
+				timeline = (GoogleCalendarTimeline)this.timelineFactory.Create(typeName: GoogleCalendarPlugin.TimelineTypeName);
+				timeline.SourceTypeName = GoogleCalendarPlugin.TimelineTypeName;
 				timeline.SourceAddress = "";
 				timeline.TimelineKey = this.customConfigurationId;
 			}

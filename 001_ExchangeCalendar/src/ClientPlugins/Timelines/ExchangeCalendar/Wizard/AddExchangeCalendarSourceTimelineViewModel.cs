@@ -7,14 +7,11 @@ using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Common.Servers.Repositories;
-using Finkit.ManicTime.Common.Servers.Services.Models;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.AppSettings.Settings;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
-using Finkit.ManicTime.Shared.Settings;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
