@@ -6,7 +6,6 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Logging;
-using Finkit.ManicTime.Shared.Models;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -51,6 +50,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			Limits limits = new Limits();
 			limits.From = ConvertDayStampToDateTimeOffset(startDate, g.Timestamp);
 			limits.To = ConvertDayStampToDateTimeOffset(endDate + 1, g.Timestamp);
+
+			var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+			if (exchangeTimeline.AccessToken != null) //only update credentials if they exist in the db
+				_office365Credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
 
 			var events = _office365CalendarService.GetCalendarEvents(getOutlookQuery(), limits.From, limits.To, _globalAppSettings);
 			var lastEvent = events.OrderByDescending(a => a.LastModifiedDateTime).First();

@@ -7,7 +7,6 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,6 +43,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 				foreach (var dayViewLoadResult in timelinesWithTimestamps.Keys.ToDictionary(t => t, t => (DayViewLoadResult)null))
 				{
 					var timeline = dayViewLoadResult.Key;
+
+					var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+					if (exchangeTimeline.AccessToken != null) //only update credentials if they exist in the db
+						_office365Credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
 
 					var g = _timelineEntityFactory.Create<Group>(timeline);
 					var events = _office365CalendarService.GetCalendarEvents(getOutlookQuery(), fromLocalTime,

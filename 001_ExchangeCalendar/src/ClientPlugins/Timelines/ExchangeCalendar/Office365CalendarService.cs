@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -7,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Json;
 using Newtonsoft.Json;
@@ -31,6 +33,24 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public async Task<Office365CalendarItem[]> GetCalendarItems(DateTime from, DateTime to, ExchangeCalendarTimeline? timeline = null)
         {
             await UpdateCredentialsIfNecessary(timeline).ConfigureAwait(false);
+            return await GetCalendarView($"startdatetime={from:O}&enddatetime={to:O}&$select=id,subject,start,end,isAllDay,location,categories").ConfigureAwait(false);
+        }
+
+        public List<Office365CalendarEvent> GetCalendarEvents(string query, DateTimeOffset from, DateTimeOffset to, GlobalAppSettings globalAppSettings)
+        {
+            UpdateCredentialsIfNecessary(null).GetAwaiter().GetResult();
+            var items = GetCalendarView($"startdatetime={from.UtcDateTime:O}&enddatetime={to.UtcDateTime:O}&{query}").GetAwaiter().GetResult();
+            return items.Select(item => new Office365CalendarEvent
+            {
+                Subject = item.subject,
+                Start = item.start.dateTime.ToLocalTime(),
+                End = item.end.dateTime.ToLocalTime(),
+                LastModifiedDateTime = item.lastModifiedDateTime
+            }).ToList();
+        }
+
+        private async Task<Office365CalendarItem[]> GetCalendarView(string query)
+        {
             var header = new AuthenticationHeaderValue("Bearer", globCredentials.AccessToken);
             string content;
             using (var client = new HttpClient())
@@ -38,7 +58,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 client.DefaultRequestHeaders.Authorization = header;
                 client.DefaultRequestHeaders.Add("Prefer", "outlook.timezone=\"UTC\"");
-                var response = await client.GetAsync($"https://graph.microsoft.com/v1.0/me/calendar/calendarview/?startdatetime={from:O}&enddatetime={to:O}&$select=iCalUId,subject,start,end").ConfigureAwait(false);
+                var response = await client.GetAsync($"https://graph.microsoft.com/v1.0/me/calendar/calendarview/?{query}").ConfigureAwait(false);
                 content = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                 {
@@ -76,10 +96,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         private void SaveTimelineIfNecessary(ExchangeCalendarTimeline timeline)
         {
-            timeline.AccessToken = globCredentials.AccessToken;
-            timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(globCredentials.ValidUntilUtc);
-            timeline.SerializedTokenCache = globCredentials.SerializedTokenCache.Select(b => (int)b).ToArray();
-            timeline.SerializedTokenCacheFormat = globCredentials.SerializedTokenCacheFormat;
+            globCredentials.SetTimelineOptions(timeline);
             var savedTimeline = timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
             timeline.Timestamp = savedTimeline.Timestamp;
         }
