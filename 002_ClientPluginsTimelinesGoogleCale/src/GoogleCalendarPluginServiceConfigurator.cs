@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
@@ -19,6 +20,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             services.AddSingleton<GoogleCalendarDayViewLoader>();
             services.AddSingleton<GoogleCalendarActivityFetcher>();
             services.AddSingleton<GoogleCalendarImporter>();
+            services.AddTransient<AddGoogleCalendarTimelineViewModel>();
         }
     }
 }
