@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Generic;
+using Finkit.ManicTime.Plugins.Timelines;
+
+namespace ClientPlugins.Timelines.OutlookCalendar
+{
+    public class OutlookCalendarTimeline : Timeline
+    {
+        public List<OutlookCalendar> OutlookCalendars
+        {
+            get { return GetPropertyValueOrDefault<List<OutlookCalendar>>("OutlookCalendars"); }
+            set { Properties["OutlookCalendars"] = value; }
+        }
+
+        public bool UseCategories
+        {
+            get { return GetPropertyValueOrDefault<bool>("UseCategories"); }
+            set { Properties["UseCategories"] = value; }
+        }
+
+        public OutlookCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
+            : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
+        {
+        }
+    }
+
+    /// <summary>A calendar folder that the timeline shows, with its group's colour.</summary>
+    public class OutlookCalendar
+    {
+        public string Name { get; set; }
+        public string OutlookCalendarId { get; set; }
+        public int Color { get; set; }
+    }
+}
