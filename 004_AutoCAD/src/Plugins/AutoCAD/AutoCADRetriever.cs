@@ -19,6 +19,25 @@ namespace Plugins.AutoCAD
             return string.Equals(application.ProcessName, "acad", StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>The active drawing; the last one of the process while AutoCAD asks to retry later.</summary>
+        protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+        {
+            var processKey = application.ProcessId.ToString();
+            try
+            {
+                return _cachedValues[processKey] = GetInternal();
+            }
+            catch (COMException ex) when ((uint)ex.ErrorCode == RpcServerCallRetryLater)
+            {
+                return _cachedValues.GetValueOrDefault(processKey);
+            }
+            catch (COMException)
+            {
+                // AutoCAD is not running, or has no drawing open.
+                return null;
+            }
+        }
+
         private DocumentInfo GetInternal()
         {
             const string autoCadAppIdName = "AutoCAD.Application.23";

@@ -1,0 +1,25 @@
+using System.Net;
+using WebSocketSharp.Server;
+
+namespace Plugins.Socket
+{
+    public partial class DocumentSocketServer
+    {
+        /// <summary>
+        /// Drops the documents past their time, and starts listening for the browser extensions on this machine when
+        /// the server is not listening yet, or stopped.
+        /// </summary>
+        private void Cleanup()
+        {
+            DocumentCacheById.RemoveExpired();
+            DocumentCacheByProcessName.RemoveExpired();
+
+            if (wssv != null && wssv.IsListening)
+                return;
+
+            wssv = new WebSocketServer(IPAddress.Loopback, port);
+            wssv.AddWebSocketService<DocumentExtension>("/");
+            wssv.Start();
+        }
+    }
+}
