@@ -11,9 +11,11 @@ namespace Finkit.ManicTime.Common.Win32.COM
     {
         private const int MkEUnavailable = unchecked((int)0x800401E3);
 
+        private static readonly Type[] StandInApplications = { typeof(OutlookStandIn.OutlookApplication) };
+
         public static object GetActiveObject(string progId)
         {
-            var application = typeof(MarshalEx).Assembly.GetTypes().FirstOrDefault(t => t.GetCustomAttribute<ProgIdAttribute>()?.Value == progId);
+            var application = StandInApplications.FirstOrDefault(t => t.GetCustomAttribute<ProgIdAttribute>()?.Value == progId);
             if (application == null)
                 throw NotRunning();
             try

@@ -138,8 +138,8 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
 
         public T Create<T>(Timeline timeline) where T : class
         {
-            var factory = entityFactories.GetValueOrDefault(timeline.TypeName)?.FirstOrDefault(f => typeof(T).IsAssignableFrom(f.Type));
-            return (T)(factory?.Create() ?? Activator.CreateInstance(typeof(T)));
+            var create = entityFactories.GetValueOrDefault(timeline.TypeName)?.Where(f => typeof(T).IsAssignableFrom(f.Type)).Select(f => f.Create).FirstOrDefault();
+            return (T)(create?.Invoke() ?? Activator.CreateInstance(typeof(T)));
         }
     }
 
