@@ -103,7 +103,12 @@ X509Certificate2 CertificateFor(string host)
     if (service == null)
         return (404, new JObject { ["error"] = $"{host} is not served" });
     if (authorization != "Bearer " + service["token"])
-        return (401, new JObject { ["error"] = new JObject { ["code"] = "InvalidAuthenticationToken", ["message"] = "The access token is not valid." } });
+        return (401, new JObject
+        {
+            ["error"] = host == "graph.microsoft.com"
+                ? new JObject { ["code"] = "InvalidAuthenticationToken", ["message"] = "Access token is invalid." }
+                : new JObject { ["code"] = 401, ["message"] = "Invalid Credentials" }
+        });
 
     if (path == "/v1.0/me/calendar/calendarview")
     {
