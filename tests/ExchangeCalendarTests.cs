@@ -13,6 +13,7 @@ public class ExchangeCalendarTests(HostFixture fixture)
     [Fact]
     public void DayView_ShowsTheRangesEventsWithSubjectAndTimes_FromTheTimelinesSavedToken()
     {
+        HoldToken("stale-token");
         var activities = fixture.Host.LoadDayView(fixture.ExchangeTimeline(GraphToken), Day, Day.AddDays(1), LoadTimeout);
 
         Assert.Equal(
@@ -23,6 +24,7 @@ public class ExchangeCalendarTests(HostFixture fixture)
     [Fact]
     public void Search_GivesTheLastUpdateOfTheDaysEvents()
     {
+        HoldToken("stale-token");
         var activity = Assert.Single(fixture.Host.Search(fixture.ExchangeTimeline(GraphToken), Day, Day));
 
         Assert.Equal(new DateTimeOffset(2026, 12, 16, 8, 0, 0, TimeSpan.Zero), activity.StartTime);
@@ -59,10 +61,14 @@ public class ExchangeCalendarTests(HostFixture fixture)
         Assert.IsType<NotSupportedException>(Example.PluginHost.Innermost(error));
     }
 
+    /// <summary>The shared credentials hold this token, as the wizard leaves them.</summary>
+    private void HoldToken(string token) =>
+        fixture.Host.Services.GetRequiredService<Office365Credentials>().SetGlobalCredentialsFromTimelineOptions((ExchangeCalendarTimeline)fixture.ExchangeTimeline(token));
+
     private Activity[] GetEvents(string token, DateTime from, DateTime to)
     {
+        HoldToken(token);
         var timeline = (ExchangeCalendarTimeline)fixture.ExchangeTimeline(token);
-        fixture.Host.Services.GetRequiredService<Office365Credentials>().SetGlobalCredentialsFromTimelineOptions(timeline);
         return ExchangeCalendarImporter.GetEvents(timeline,
             () => fixture.Host.Timelines.Create<Group>(timeline), () => fixture.Host.Timelines.Create<Activity>(timeline),
             from, to, fixture.Host.Services.GetRequiredService<Office365CalendarService>(), password => password, TimeSpan.Zero);

@@ -17,7 +17,7 @@ public class HostCollection : ICollectionFixture<HostFixture>
 /// The plug-ins loaded once, as the example loads them, with a Google token saved in their content folder and the
 /// stand-in calendar service's data written to the file that CALENDAR_DATA names.
 /// </summary>
-public class HostFixture
+public class HostFixture : IDisposable
 {
     public const string GraphToken = "graph-token";
     public static readonly DateTime Day = new(2026, 12, 18);
@@ -31,6 +31,8 @@ public class HostFixture
         File.WriteAllText(Environment.GetEnvironmentVariable("CALENDAR_DATA") ?? Path.Combine(Folder, "calendar.json"), CalendarData);
         Host = PluginHost.Load(Folder);
     }
+
+    public void Dispose() => Directory.Delete(Folder, true);
 
     public string Folder { get; } = Path.Combine(Path.GetTempPath(), "plugin-tests-" + Guid.NewGuid().ToString("N"));
     public PluginHost Host { get; }
