@@ -29,6 +29,14 @@ public class ExchangeCalendarTests(HostFixture fixture)
 
         Assert.Equal(new DateTimeOffset(2026, 12, 16, 8, 0, 0, TimeSpan.Zero), activity.StartTime);
         Assert.Equal(["Calendar", "Last update"], activity.TagNames);
+        Assert.Empty(fixture.Host.Search(fixture.ExchangeTimeline(GraphToken), Day.AddDays(10), Day.AddDays(10)));
+    }
+
+    [Fact]
+    public void DayView_ReportsTheServicesRefusal()
+    {
+        var error = Assert.ThrowsAny<Exception>(() => fixture.Host.LoadDayView(fixture.ExchangeTimeline("expired-token"), Day, Day.AddDays(1), LoadTimeout));
+        Assert.Contains("Unauthorized", error.Message);
     }
 
     [Fact]

@@ -56,7 +56,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 				_office365Credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
 
 			var events = _office365CalendarService.GetCalendarEvents(getOutlookQuery(), limits.From, limits.To, _globalAppSettings);
-			var lastEvent = events.OrderByDescending(a => a.LastModifiedDateTime).First();
+			var lastEvent = events.OrderByDescending(a => a.LastModifiedDateTime).FirstOrDefault();
+			if (lastEvent == null)
+				yield break;
 			
 
 			lastModElement.StartTime = lastEvent.LastModifiedDateTime;

@@ -39,34 +39,41 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 		{
 			ThreadHelper.QueueUserWorkItem(() =>
 			{
-				Dictionary<Timeline, DayViewLoadResult> returnValue = new Dictionary<Timeline, DayViewLoadResult>();
-				foreach (var dayViewLoadResult in timelinesWithTimestamps.Keys.ToDictionary(t => t, t => (DayViewLoadResult)null))
+				try
 				{
-					var timeline = dayViewLoadResult.Key;
-
-					var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
-					if (exchangeTimeline.AccessToken != null) //only update credentials if they exist in the db
-						_office365Credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
-
-					var g = _timelineEntityFactory.Create<Group>(timeline);
-					var events = _office365CalendarService.GetCalendarEvents(getOutlookQuery(), fromLocalTime,
-						toLocalTime, _globalAppSettings);
-					Activity[] activities = new Activity[events.Count];
-					for (var i = 0; i < events.Count; i++)
+					Dictionary<Timeline, DayViewLoadResult> returnValue = new Dictionary<Timeline, DayViewLoadResult>();
+					foreach (var dayViewLoadResult in timelinesWithTimestamps.Keys.ToDictionary(t => t, t => (DayViewLoadResult)null))
 					{
-						var activity = _timelineEntityFactory.Create<Activity>(timeline);
-						activity.TagNames.Add("Calendar");
-						var curr = events[i];
-						activity.StartTime = curr.Start;
-						activity.EndTime = curr.End;
-						activity.Title = curr.Subject;
-						activities[i] = activity;
+						var timeline = dayViewLoadResult.Key;
+
+						var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+						if (exchangeTimeline.AccessToken != null) //only update credentials if they exist in the db
+							_office365Credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
+
+						var g = _timelineEntityFactory.Create<Group>(timeline);
+						var events = _office365CalendarService.GetCalendarEvents(getOutlookQuery(), fromLocalTime,
+							toLocalTime, _globalAppSettings);
+						Activity[] activities = new Activity[events.Count];
+						for (var i = 0; i < events.Count; i++)
+						{
+							var activity = _timelineEntityFactory.Create<Activity>(timeline);
+							activity.TagNames.Add("Calendar");
+							var curr = events[i];
+							activity.StartTime = curr.Start;
+							activity.EndTime = curr.End;
+							activity.Title = curr.Subject;
+							activities[i] = activity;
+						}
+
+						returnValue[timeline] = new DayViewLoadResult(activities, new Folder[0], null);
 					}
 
-					returnValue[timeline] = new DayViewLoadResult(activities, new Folder[0], null);
+					onLoadComplete(returnValue, null);
 				}
-
-				onLoadComplete(returnValue, null);
+				catch (Exception exception)
+				{
+					onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, m => (DayViewLoadResult)null), exception);
+				}
 			});
 		}
 	}
