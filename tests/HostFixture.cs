@@ -90,6 +90,7 @@ public class HostFixture : IDisposable
                 {"id": "g3", "summary": "Late", "start": {"dateTime": "2026-12-18T23:00:00Z"}, "end": {"dateTime": "2026-12-19T01:00:00Z"}},
                 {"id": "g4", "summary": "Other day", "start": {"dateTime": "2026-12-20T10:00:00Z"}, "end": {"dateTime": "2026-12-20T11:00:00Z"}}]},
               {"id": "home", "summary": "Home", "colorId": "2", "backgroundColor": "#7bd148", "events": [
+                {"id": "h0", "summary": "Early", "start": {"dateTime": "2026-12-18T00:00:00Z"}, "end": {"dateTime": "2026-12-18T00:30:00Z"}},
                 {"id": "h1", "summary": "Dentist", "start": {"dateTime": "2026-12-18T15:00:00Z"}, "end": {"dateTime": "2026-12-18T16:00:00Z"}}]},
               {"id": "hidden", "summary": "Hidden", "colorId": "2", "backgroundColor": "#7bd148", "events": [
                 {"id": "x1", "summary": "Not chosen", "start": {"dateTime": "2026-12-18T12:00:00Z"}, "end": {"dateTime": "2026-12-18T13:00:00Z"}}]}]}

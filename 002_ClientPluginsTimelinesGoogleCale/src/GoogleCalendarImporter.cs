@@ -39,8 +39,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                                              group.Color = calendarGroup.Color;
                                              var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
                                              return calendarGroup.CalendarEvents.Where(calendarEvent => !calendarEvent.IsAllDay &&
-                                                                                                        DateTimeHelper.FromUnshiftedDateTime(calendarEvent.StartTime) > from.AsStartDate(dayStartShift) &&
-                                                                                                        DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime) < to.AsStartDate(dayStartShift))
+                                                                                                        DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime) > from.AsStartDate(dayStartShift) &&
+                                                                                                        DateTimeHelper.FromUnshiftedDateTime(calendarEvent.StartTime) < to.AsStartDate(dayStartShift))
                                                                .Select(calendarEvent =>
                                                                 {
                                                                     var activity = createActivity();

@@ -137,7 +137,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             // Recurring events are expanded into their separate occurrences, so each repeat shows
             // as its own entry on the timeline.
             listRequest.SingleEvents = true;
-            return await listRequest.ExecuteAsync();
+            var events = await listRequest.ExecuteAsync();
+            while (events.NextPageToken != null)
+            {
+                listRequest.PageToken = events.NextPageToken;
+                var page = await listRequest.ExecuteAsync();
+                events.Items = events.Items.Concat(page.Items).ToList();
+                events.NextPageToken = page.NextPageToken;
+            }
+            return events;
         }
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)

@@ -110,7 +110,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			if (isEditingTimeline)
 			{
 				this.Title = string.IsNullOrEmpty(this.State.EditedTimeline.DisplayName) ? Translation.Current["google_timeline"] : this.State.EditedTimeline.DisplayName;
-				await this.GetCalendarList();
+				try {
+					await this.GetCalendarList();
+				} catch (Exception err) {
+					this.Error = err;
+				}
 			}
 			this.AuthorizeCommand.CanExecute = !isEditingTimeline;
 		}
@@ -137,7 +141,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				timeline = (GoogleCalendarTimeline)this.State.EditedTimeline;
 			timeline.DisplayName = !string.IsNullOrEmpty(this.Title) ? this.Title : Translation.Current["google_timeline"];
 			timeline.UpdateInterval = TimeSpan.FromMinutes(60);
-			var calendars = this.CalendarList.Where(x => x.IsChecked).ToArray();
+			var calendars = (this.CalendarList ?? new GoogleCalendarListItem[0]).Where(x => x.IsChecked).ToArray();
 			if (!calendars.Any())
 			{
 				this.Error = new ArgumentException(Translation.Current["no_calendar_selected"]);
@@ -170,11 +174,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				this.cancellationTokenSource = null;
 			}
 			
-			try {
-				await this.GetCalendarList();
-			} catch (Exception err) {
-				this.Error = err;
-			}
+			if (this.credentials != null)
+				try {
+					await this.GetCalendarList();
+				} catch (Exception err) {
+					this.Error = err;
+				}
 	
 			this.OnPropertyChanged("ConnectionSuccessful");
 			this.ConnectionStatusVisible = true;
