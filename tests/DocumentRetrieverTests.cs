@@ -63,6 +63,7 @@ public class DocumentRetrieverTests(HostFixture fixture)
 
             Assert.Equal(("Plan.pdf", "/tower/Plan.pdf", "BluebeamRevu"), Info(Document("Plan - default - Revu 21")));
             Assert.Equal("/tower/Section A.pdf", Document(@"Section A* | \\server\profiles\default.bpx | Revu").DocumentName);
+            Assert.Equal("/tower/Plan.pdf", Document(@"Plan | \\Server\Profiles\Default.bpx | Revu").DocumentName);
             Assert.Null(Document("Unknown - default - Revu"));
             Assert.Null(Document("Plan.pdf"));
             Assert.Null(Document("Plan - default - Revu", productVersion: null));
@@ -81,12 +82,12 @@ public class DocumentRetrieverTests(HostFixture fixture)
         await Send(socket, new { ProcessName = "firefox", ProcessId = 4242, Title = "Docs", IsPrivate = true, Url = "https://docs.example.com/a?b=1" });
         await Send(socket, new { ProcessName = "firefox", Title = "Mail", IsPrivate = false, Url = "https://mail.example.org/inbox" });
         await Send(socket, new { ProcessName = "opera", ProcessId = 5151, Title = "Report", DocumentType = "file", Document = "/home/u/report.pdf" });
-        await Send(socket, new { ProcessName = "opera", ProcessId = 5152, Title = "News", DocumentType = "title", DocumentName = "https://news.example.net/today" });
+        await Send(socket, new { ProcessName = "opera", ProcessId = 5152, Title = "News", DocumentType = "title", DocumentName = "Today's news" });
 
-        Assert.Equal(("https://docs.example.com/a?b=1", "https://docs.example.com/a?b=1", "url"), Info(await Eventually(() => Document("firefox", 4242))));
-        Assert.Equal(("https://mail.example.org/inbox", "https://mail.example.org/inbox", "url"), Info(await Eventually(() => Document("chrome", 777))));
+        Assert.Equal(("docs.example.com", "https://docs.example.com/a?b=1", "url"), Info(await Eventually(() => Document("firefox", 4242))));
+        Assert.Equal(("mail.example.org", "https://mail.example.org/inbox", "url"), Info(await Eventually(() => Document("chrome", 777))));
         Assert.Equal(("report.pdf", "/home/u/report.pdf", "file"), Info(await Eventually(() => Document("opera", 5151))));
-        Assert.Equal(("news.example.net", "https://news.example.net/today", "title"), Info(await Eventually(() => Document("opera", 5152))));
+        Assert.Equal(("Today's news", "Today's news", "title"), Info(await Eventually(() => Document("opera", 5152))));
         Assert.Null(Document("opera", 1));
 
         Assert.Equal(ApplicationStatus.Private, Status("firefox", 4242));

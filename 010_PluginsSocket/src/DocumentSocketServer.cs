@@ -105,7 +105,7 @@ namespace Plugins.Socket
 
         private static string ExtractGroupName(string documentName, string type)
         {
-            if (type == BrowserDocumentTypes.Title)
+            if (type == BrowserDocumentTypes.Url)
             {
                 var extractedUrl = UrlHelper.ExtractUrl(documentName);
 
