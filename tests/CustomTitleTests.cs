@@ -7,7 +7,7 @@ namespace Tests;
 public class CustomTitleTests
 {
     [Fact]
-    public void FileWatcher_FiresWhenTheRulesFileIsCreatedChangedOrRenamed()
+    public void FileWatcher_FiresWhenTheRulesFileIsCreatedChangedRenamedOrSavedByRenaming()
     {
         var folder = Path.Combine(Path.GetTempPath(), "rules-" + Guid.NewGuid().ToString("N"), "CustomTitle");
         Directory.CreateDirectory(folder);
@@ -18,7 +18,7 @@ public class CustomTitleTests
         watcher.Start();
         try
         {
-            foreach (var change in new Action[] { () => File.WriteAllText(path, "// rules"), () => File.AppendAllText(path, "\n// more"), () => File.Move(path, path + ".old") })
+            foreach (var change in new Action[] { () => File.WriteAllText(path, "// rules"), () => File.AppendAllText(path, "\n// more"), () => File.Move(path, path + ".old"), () => { File.WriteAllText(path + ".tmp", "// saved"); File.Move(path + ".tmp", path); } })
             {
                 var before = Volatile.Read(ref changes);
                 change();

@@ -167,7 +167,7 @@ namespace Plugins.CustomTitle
 				return;
 			}
 
-			if (string.Compare(e.OldFullPath, this.path, StringComparison.OrdinalIgnoreCase) == 0)
+			if (string.Compare(e.OldFullPath, this.path, StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(e.FullPath, this.path, StringComparison.OrdinalIgnoreCase) == 0)
 			{
 				this.OnChanged();
 			}

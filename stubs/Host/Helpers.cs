@@ -41,8 +41,8 @@ namespace Finkit.ManicTime.Shared
 
     public static class ObjectExtensions
     {
-        /// <summary>True for null and for a value that equals its type's default, such as a tuple of nulls.</summary>
-        public static bool IsNull<T>(T value) => value is null || EqualityComparer<T>.Default.Equals(value, default);
+        /// <summary>True for null.</summary>
+        public static bool IsNull<T>(T value) => value is null;
     }
 
     public class ReadOnlyDictionary<TKey, TValue> : System.Collections.ObjectModel.ReadOnlyDictionary<TKey, TValue>
