@@ -27,20 +27,20 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 		private readonly GlobalAppSettings _globalAppSettings;
 
 		public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, 
-			Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+			Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings)
 		{
 			_timelineEntityFactory = timelineEntityFactory;
 			_office365Credentials = credentials;
-			_office365CalendarService = office365CalenderService;
-			_ipe = iIpe;
+			_office365CalendarService = office365CalendarService;
+			_ipe = ipe;
 			_globalAppSettings = globalAppSettings;
 		}
 
 		public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, bool matchAdditionalData)
 		{
 
-			Group g = _timelineEntityFactory.Create<Group>(timeline);
-			GroupToDayStartShift(timeline, g);
+			Group group = _timelineEntityFactory.Create<Group>(timeline);
+			GroupToDayStartShift(timeline, group);
 
 
 
@@ -48,8 +48,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			
 
 			Limits limits = new Limits();
-			limits.From = ConvertDayStampToDateTimeOffset(startDate, g.Timestamp);
-			limits.To = ConvertDayStampToDateTimeOffset(endDate + 1, g.Timestamp);
+			limits.From = ConvertDayStampToDateTimeOffset(startDate, group.Timestamp);
+			limits.To = ConvertDayStampToDateTimeOffset(endDate + 1, group.Timestamp);
 
 			var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
 			if (exchangeTimeline.AccessToken != null) //only update credentials if they exist in the db

@@ -26,12 +26,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
 		private readonly GlobalAppSettings _globalAppSettings;
 		public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, 
-			Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+			Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings)
 		{
 			_timelineEntityFactory = timelineEntityFactory;
 			_office365Credentials = credentials;
-			_office365CalendarService = office365CalenderService;
-			_ipe = iIpe;
+			_office365CalendarService = office365CalendarService;
+			_ipe = ipe;
 			_globalAppSettings = globalAppSettings;
 		}
 

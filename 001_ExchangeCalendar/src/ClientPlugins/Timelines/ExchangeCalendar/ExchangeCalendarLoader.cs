@@ -92,7 +92,7 @@ public class ExchangeCalendarPluginServiceConfigurator : IServiceConfigurator
 
 public static class ExchangeCalendarImporter
 {
-    public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalenderService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
+    public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalendarService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
     {
         if (timeline.Properties.TryGetValue("Password", out var password))
         {
@@ -105,7 +105,7 @@ public static class ExchangeCalendarImporter
 
         if (timeline.AccessToken != null)
         {
-            var response = office365CalenderService.GetCalendarItems(from, to, timeline).Result;
+            var response = office365CalendarService.GetCalendarItems(from, to, timeline).Result;
             return GetActivities(getNewActivity, getNewGroup, response, from, to, dayStartShift);
         }
 
@@ -120,8 +120,7 @@ public static class ExchangeCalendarImporter
         group.SourceId = "ManicTime.Plugin.ExchangeCalendar.Name";
         group.Color = ColorHelper.RgbValuesToColor(0xA9, 0xD9, 0xEE);
         var activities = new List<Activity>();
-        var entries = calendarItems;
-        foreach (var item in entries)
+        foreach (var item in calendarItems)
         {
             if (item.isAllDay && from.GetShiftedTime(dayStartShift) != item.start.dateTime)
             {
@@ -161,10 +160,9 @@ public static class ExchangeCalendarImporter
         group.SourceId = "ManicTime.Plugin.ExchangeCalendar.Name";
         group.Color = ColorHelper.RgbValuesToColor(0xA9, 0xD9, 0xEE);
         var activities = new List<Activity>();
-        var entries = calendarItemTypes;
-        for (var i = 0; i < entries.Length; i++)
+        for (var i = 0; i < calendarItemTypes.Length; i++)
         {
-            var item = entries[i];
+            var item = calendarItemTypes[i];
             if (item.IsAllDayEvent && from.GetShiftedTime(dayStartShift) != item.Start.ToLocalTime())
             {
                 continue;

@@ -27,7 +27,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             app.UserTokenCache.SetAfterAccess(AfterAccessNotification);
 
             var authenticationResult = await app.AcquireTokenInteractive(new[] { "Calendars.Read" }).ExecuteAsync();
-            _office365Credentials.SetGlobalCredentials(authenticationResult, _serializedTokenCache, "MsalV3");
+            _office365Credentials.SetGlobalCredentials(authenticationResult, _serializedTokenCache, TokenCacheFormat);
         }
 
         public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate)
@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 app.UserTokenCache.SetAfterAccess(AfterAccessNotification);
 
                 var authenticationResult = await app.AcquireTokenSilent(new[] { "Calendars.Read" }, accounts.FirstOrDefault()).ExecuteAsync();
-                _office365Credentials.SetGlobalCredentials(authenticationResult, _serializedTokenCache, "MsalV3");
+                _office365Credentials.SetGlobalCredentials(authenticationResult, _serializedTokenCache, TokenCacheFormat);
             }
             catch (MsalUiRequiredException)
             {

@@ -67,9 +67,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             }
 
             var wrapper = JToken.Parse(content);
-            var ji = wrapper["value"];
-            var r = JsonConvert.DeserializeObject<Office365CalendarItem[]>(ji.ToString(), JsonSettings.Default);
-            return r;
+            return JsonConvert.DeserializeObject<Office365CalendarItem[]>(wrapper["value"].ToString(), JsonSettings.Default);
         }
 
         private async Task UpdateCredentialsIfNecessary(ExchangeCalendarTimeline? timeline)

@@ -22,8 +22,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Authentication _office365Authentication;
         private readonly Office365Credentials _office365Credentials;
-        private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _iIpe;
+        private readonly Office365CalendarService _office365CalendarService;
+        private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
         private bool _optionUseWindowsDefaultBrowser;
@@ -42,16 +42,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
             Office365Authentication authentication,
-            Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            Office365CalendarService office365CalendarService,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             _timelineFactory = timelineFactory;
             _timelineEntityFactory = timelineEntityFactory;
             _office365Credentials = credentials;
             _office365Authentication = authentication;
-            _office365CalenderService = office365CalenderService;
-            _iIpe = iIpe;
+            _office365CalendarService = office365CalendarService;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
             Name = Translation.Current["Exchange"];
 
@@ -171,7 +171,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                 await _office365Authentication.RefreshTokenSilentlyAsync(!_optionUseWindowsDefaultBrowser).ConfigureAwait(false);
 
-                await _office365CalenderService.GetCalendarItems(Clock.Now().Date, Clock.Now().Date);
+                await _office365CalendarService.GetCalendarItems(Clock.Now().Date, Clock.Now().Date);
 
                 IsAuthSuccess = true;
             }
