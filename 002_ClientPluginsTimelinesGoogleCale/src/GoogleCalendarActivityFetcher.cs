@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
@@ -37,10 +38,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             DayStartShift dayStartShift = this.globalAppSettings.GetSnapshot().GetDayStartShift();
             for (int day = endDate; day >= startDate; day--)
             {
-                foreach (Activity activity in ((IEnumerable<Activity>)this.googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, (Func<Group>)(() => this.timelineEntityFactory.Create<Group>(timeline)), (Func<Activity>)(() => this.timelineEntityFactory.Create<Activity>(timeline)), ((GoogleCalendarTimeline)timeline).CalendarsToShow, Finkit.ManicTime.Common.WindowsDayStartShiftHelper.AsStartDateTime(day, (TimeSpan)dayStartShift), Finkit.ManicTime.Common.WindowsDayStartShiftHelper.AsStartDateTime(day + 1, (TimeSpan)dayStartShift))).OrderByDescending<Activity, DateTimeOffset>((Func<Activity, DateTimeOffset>)(a => a.EndTime)))
+                foreach (Activity activity in this.googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, () => this.timelineEntityFactory.Create<Group>(timeline), () => this.timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)timeline).CalendarsToShow, WindowsDayStartShiftHelper.AsStartDateTime(day, (TimeSpan)dayStartShift), WindowsDayStartShiftHelper.AsStartDateTime(day + 1, (TimeSpan)dayStartShift)).OrderByDescending(a => a.EndTime))
                 {
-                    Activity resultActivity = activity;
-                    yield return resultActivity;
+                    yield return activity;
                 }
             }
         }

@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                                                                                                 ? ""
                                                                                                 : $" - {calendarEvent.Location}");
                                                                     activity.DisplayKey = activity.DisplayName;
-                                                                    activity.Group = @group;
+                                                                    activity.Group = group;
                                                                     activity.AdditionalData = calendarEvent.Description;
                                                                     activity.StartTime = from > calendarEvent.StartTime ? from : calendarEvent.StartTime;
                                                                     activity.EndTime = to < calendarEvent.EndTime ? to : calendarEvent.EndTime;

@@ -55,10 +55,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         /// </summary>
         public async Task GetColors(string timelineKey)
         {
-            var c = await GetCredentialsAsync(timelineKey, default);
+            var credential = await GetCredentialsAsync(timelineKey, default);
             var service = new CalendarService(new BaseClientService.Initializer
             {
-                HttpClientInitializer = c,
+                HttpClientInitializer = credential,
                 ApplicationName = "Manictime_GoogleCalendar_Importer",
             });
 
@@ -98,10 +98,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             // The palette loads once per instance, so later calls skip this extra request.
             if (CalendarColors == null)
                 await GetColors(timelineKey);
-            var c = await GetCredentialsAsync(timelineKey, default);
+            var credential = await GetCredentialsAsync(timelineKey, default);
             var service = new CalendarService(new BaseClientService.Initializer
             {
-                HttpClientInitializer = c,
+                HttpClientInitializer = credential,
                 ApplicationName = "ManicTime_GoogleCalendar_Importer",
             });
 
@@ -112,15 +112,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             foreach (var calendar in calendars)
             {
                 // Sends one events request per selected calendar, one after another.
-                var listRequest = await GetCalendarEvents(service, calendar.Id, from, to);
-                var c1 = new CalendarGroup()
+                var events = await GetCalendarEvents(service, calendar.Id, from, to);
+                var calendarGroup = new CalendarGroup()
                 {
                     Id = calendar.Id,
                     Title = calendar.Summary,
                     Color = CalendarColors[calendar.ColorId].Background.ToRgb(),
-                    CalendarEvents = listRequest.Items.Select(x => CalendarEvent.FromGoogleEvent(x)).ToArray()
+                    CalendarEvents = events.Items.Select(x => CalendarEvent.FromGoogleEvent(x)).ToArray()
             };
-                allCalendarEvents.Add(c1);
+                allCalendarEvents.Add(calendarGroup);
             }
 
             return allCalendarEvents.ToArray();
@@ -150,10 +150,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
-            var c = await GetCredentialsAsync(timelineKey, default);
+            var credential = await GetCredentialsAsync(timelineKey, default);
             var service = new CalendarService(new BaseClientService.Initializer
             {
-                HttpClientInitializer = c,
+                HttpClientInitializer = credential,
                 ApplicationName = "ManicTime_GoogleCalendar_Importer",
             });
 

@@ -187,8 +187,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 		private async Task<bool> GetCredentials(CancellationToken cancellationToken)
 		{
-			var cred = await this.googleCalendarService.GetCredentialsAsync(this.customConfigurationId, cancellationToken);
-			this.credentials = cred;
+			this.credentials = await this.googleCalendarService.GetCredentialsAsync(this.customConfigurationId, cancellationToken);
 			return this.credentials != null;
 		}
 		
