@@ -24,7 +24,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly GlobalAppSettings _globalAppSettings;
         private string _updateInterval;
-        private System.String _title;
+        private string _title;
 
         public string UpdateInterval
         {
