@@ -23,11 +23,11 @@ public class CustomTitlePlugin : IDisposable {
 
         this.jumpListRecentFileRetriever = jumpListRecentFileRetriever;
 
-        IGlobalAppSettingsSnapshot ss = appSettings.GetSnapshot();
+        IGlobalAppSettingsSnapshot snapshot = appSettings.GetSnapshot();
 
         {
 
-            Reconfigure(ss);
+            Reconfigure(snapshot);
 
             appSettingsListener = appSettings.SafeSubscribe(Reconfigure);
 
@@ -35,11 +35,11 @@ public class CustomTitlePlugin : IDisposable {
 
             // Write default rules file.
 
-            Reconfigure(titleRetriever.GetLocalRulesFilePath());
+            WriteDefaultRulesFile(titleRetriever.GetLocalRulesFilePath());
 
             // Move rules file from the data directory.
 
-            Reconfigure(Path.Combine(ss.DataDir(), ResourceText.LookupString(35034)), titleRetriever.GetLocalRulesFilePath());
+            MoveRulesFile(Path.Combine(snapshot.DataDir(), ResourceText.LookupString(35034)), titleRetriever.GetLocalRulesFilePath());
         }
 
     }
@@ -47,23 +47,23 @@ public class CustomTitlePlugin : IDisposable {
 
 
     private void Reconfigure(IGlobalAppSettingsSnapshot appSettings) {
-        bool now = appSettings.Get<bool?>(ResourceText.LookupString(35108)) ?? false;
+        bool isEnabled = appSettings.Get<bool?>(ResourceText.LookupString(35108)) ?? false;
 
         {
 
-            jumpListRecentFileRetriever.SetIsEnabled(now);
+            jumpListRecentFileRetriever.SetIsEnabled(isEnabled);
         }
 
     }
 
 
-    private void Reconfigure(string sourceFilePath, string targetFilePath) {
+    private void MoveRulesFile(string sourceFilePath, string targetFilePath) {
         try {
             if (File.Exists(sourceFilePath)) {
-                if (File.ReadAllText(sourceFilePath) == Resource.Title) File.Delete(sourceFilePath);
+                if (File.ReadAllText(sourceFilePath) == Resource.DefaultRules) File.Delete(sourceFilePath);
                 else {
                     if (File.Exists(targetFilePath)) {
-                        if (File.ReadAllText(targetFilePath) == Resource.Title) {
+                        if (File.ReadAllText(targetFilePath) == Resource.DefaultRules) {
                             File.Delete(targetFilePath);
                             File.Move(sourceFilePath, targetFilePath);
                         }
@@ -87,12 +87,12 @@ public class CustomTitlePlugin : IDisposable {
     }
 
 
-    private void Reconfigure(string sourceFilePath) {
+    private void WriteDefaultRulesFile(string sourceFilePath) {
         try {
             if (!File.Exists(sourceFilePath)) {
                 EnsureDirectory(sourceFilePath);
 
-                File.WriteAllText(sourceFilePath, Resource.Title);
+                File.WriteAllText(sourceFilePath, Resource.DefaultRules);
 
 
                 ApplicationLog.WriteInfo(ResourceText.LookupString(35294), sourceFilePath);

@@ -6,7 +6,7 @@ namespace Plugins.CustomTitle;
 internal static class Resource
 {
     /// <summary>The rules file written when there is none: comment lines only, saying what a rule holds.</summary>
-    public static readonly string Title = string.Join(Environment.NewLine,
+    public static readonly string DefaultRules = string.Join(Environment.NewLine,
         "// Rules for finding documents in window titles: one rule a line, its fields separated by tabs.",
         "// Lines that start with // are skipped.",
         "// Field 1: the name of the process.",
