@@ -14,9 +14,7 @@ namespace Plugins.Socket
 
         protected override void OnMessage(MessageEventArgs e)
         {
-            var mess = JsonConvert.DeserializeObject<BrowserMessage>(e.Data);
-
-            var jsonMessage = mess;
+            var jsonMessage = JsonConvert.DeserializeObject<BrowserMessage>(e.Data);
 
             if (jsonMessage.ProcessId == null)
                 DocumentSocketServer.DocumentCacheByProcessName[jsonMessage.ProcessName.ToLower()] = jsonMessage;

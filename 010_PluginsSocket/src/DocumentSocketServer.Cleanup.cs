@@ -14,12 +14,12 @@ namespace Plugins.Socket
             DocumentCacheById.RemoveExpired();
             DocumentCacheByProcessName.RemoveExpired();
 
-            if (wssv != null && wssv.IsListening)
+            if (webSocketServer != null && webSocketServer.IsListening)
                 return;
 
-            wssv = new WebSocketServer(IPAddress.Loopback, port);
-            wssv.AddWebSocketService<DocumentExtension>("/");
-            wssv.Start();
+            webSocketServer = new WebSocketServer(IPAddress.Loopback, port);
+            webSocketServer.AddWebSocketService<DocumentExtension>("/");
+            webSocketServer.Start();
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Plugins.Socket
     public partial class DocumentSocketServer
     {
         private readonly int port;
-        private WebSocketServer wssv;
+        private WebSocketServer webSocketServer;
 
         public static LruCache<int?, BrowserMessage> DocumentCacheById { get; private set; }
         public static LruCache<string, BrowserMessage> DocumentCacheByProcessName { get; private set; }
@@ -63,7 +63,7 @@ namespace Plugins.Socket
             var document = e.DocumentName;
 
             if (document == null)
-                document = ExtractUrlHost(e.Document, type);
+                document = ExtractUrl(e.Document, type);
 
             if (document == null)
                 return null;
@@ -85,12 +85,12 @@ namespace Plugins.Socket
         private static DocumentInfo CreateUrlDocumentInfo(BrowserMessage e)
         {
             e.Document = e.Url;
-            e.DocumentType = "url";
+            e.DocumentType = BrowserDocumentTypes.Url;
 
             return CreateDocumentInfo(e);
         }
 
-        private static string ExtractUrlHost(string url, string type)
+        private static string ExtractUrl(string url, string type)
         {
             if (type != BrowserDocumentTypes.Url)
                 return url;
