@@ -66,60 +66,60 @@ namespace Plugins.CustomTitle
                 }
                 foreach (var rule in Rules.Where(r => string.Equals(application.ProcessName, r.ProcessName, StringComparison.Ordinal)))
                 {
-                    string firstExtendedValue;
+                    string groupName;
                     if (rule.GroupPattern == null)
                     {
-                        var first = Regex.Match(application.WindowTitle, rule.TitlePattern);
-                        firstExtendedValue = "";
-                        if (first.Success && first.Groups.Count >= 2)
+                        var groupMatch = Regex.Match(application.WindowTitle, rule.TitlePattern);
+                        groupName = "";
+                        if (groupMatch.Success && groupMatch.Groups.Count >= 2)
                         {
-                            for (var i = 1; i < first.Groups.Count; ++i)
+                            for (var i = 1; i < groupMatch.Groups.Count; ++i)
                             {
-                                firstExtendedValue = first.Groups[i].ToString().Trim();
-                                if (!string.IsNullOrEmpty(firstExtendedValue)) break;
+                                groupName = groupMatch.Groups[i].ToString().Trim();
+                                if (!string.IsNullOrEmpty(groupName)) break;
                             }
                         }
                     }
                     else
                     {
                         if (!TryApplyDocumentRule(application.WindowTitle, rule.TitlePattern, rule.GroupPattern,
-                            out firstExtendedValue))
+                            out groupName))
                             continue;
                     }
 
-                    string secondExtendedValue;
-                    if (rule.DocumentPattern == null) secondExtendedValue = firstExtendedValue;
+                    string documentName;
+                    if (rule.DocumentPattern == null) documentName = groupName;
                     else if (rule.DocumentReplacement != null)
                     {
 
-                        if (!TryApplyDocumentRule(application.WindowTitle, rule.DocumentPattern, rule.DocumentReplacement, out secondExtendedValue))
+                        if (!TryApplyDocumentRule(application.WindowTitle, rule.DocumentPattern, rule.DocumentReplacement, out documentName))
                             continue;
                     }
                     else
                     {
-                        var sub = Regex.Match(application.WindowTitle, rule.DocumentPattern);
-                        secondExtendedValue = "";
-                        if (sub.Success && sub.Groups.Count >= 2)
+                        var documentMatch = Regex.Match(application.WindowTitle, rule.DocumentPattern);
+                        documentName = "";
+                        if (documentMatch.Success && documentMatch.Groups.Count >= 2)
                         {
-                            for (var i = 1; i < sub.Groups.Count; ++i)
+                            for (var i = 1; i < documentMatch.Groups.Count; ++i)
                             {
-                                secondExtendedValue = sub.Groups[i].ToString().Trim();
-                                if (!string.IsNullOrEmpty(secondExtendedValue)) break;
+                                documentName = documentMatch.Groups[i].ToString().Trim();
+                                if (!string.IsNullOrEmpty(documentName)) break;
                             }
                         }
                     }
 
-                    if (!string.IsNullOrEmpty(firstExtendedValue))
+                    if (!string.IsNullOrEmpty(groupName))
                     {
                         if (jumpListRecentFileRetriever.IsEnabled)
                         {
                             var (path, forceCache) =
-                                jumpListRecentFileRetriever.GetRecentFilePathDocument(firstExtendedValue,
+                                jumpListRecentFileRetriever.GetRecentFilePathDocument(groupName,
                                     application.ProcessId.Value);
                             var document = new DocumentInfo
                             {
-                                DocumentGroupName = firstExtendedValue,
-                                DocumentName = path ?? secondExtendedValue,
+                                DocumentGroupName = groupName,
+                                DocumentName = path ?? documentName,
                                 DocumentType = "document"
                             };
                             if (forceCache)
@@ -136,8 +136,8 @@ namespace Plugins.CustomTitle
 
                         var result = new DocumentInfo
                         {
-                            DocumentGroupName = firstExtendedValue,
-                            DocumentName = secondExtendedValue,
+                            DocumentGroupName = groupName,
+                            DocumentName = documentName,
                             DocumentType = "document"
                         };
                         recentFileCache.Cache(application, result);
